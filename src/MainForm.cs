@@ -595,8 +595,9 @@ namespace MelnoZo
             string publicIp = _engine.GetPublicIP();
             string storeIp = store.AllowedIp.Trim().TrimEnd('.');
             // The check is skipped when either side is empty or the public IP came back as
-            // "UNKNOWN", so a failed lookup never blocks a scan.
-            if (!string.IsNullOrEmpty(storeIp) && !string.IsNullOrEmpty(publicIp) && publicIp != "UNKNOWN" && !string.Equals(storeIp, publicIp, StringComparison.OrdinalIgnoreCase))
+            // "UNKNOWN", so a failed lookup never blocks a scan. Otherwise the public IP must be
+            // one of the addresses the store lists, as for the pick by IP.
+            if (!string.IsNullOrEmpty(storeIp) && !string.IsNullOrEmpty(publicIp) && publicIp != "UNKNOWN" && !StoreAllowsIp(storeIp, publicIp))
             {
                 _status.Text = "⛔ BẠN ĐÃ CHỌN SAI CỬA HÀNG (IP KHÔNG KHỚP)!";
                 _status.ForeColor = Color.Red;

@@ -1516,7 +1516,8 @@ namespace MelnoZo {
         // ════════════════════════════════════════════════════
         public void SubmitGoogleForm() {
             SetReport("Log tom tat", string.Join("\n", _logLines.ToArray()));
-            if (string.IsNullOrWhiteSpace(GoogleFormResponseUrl)) {
+            string formUrl = Environment.GetEnvironmentVariable("REPORT_FORM_URL") ?? GoogleFormResponseUrl;
+            if (string.IsNullOrWhiteSpace(formUrl)) {
                 Log(string.Concat("Google Form: chua cau hinh URL -> bo qua gui bao cao."));
                 return;
             }
@@ -1570,7 +1571,7 @@ namespace MelnoZo {
                 v[ReadinessEngine.EntryPcNameAfter] = pcAfter;
 
                 using (TimeoutWebClient w = new TimeoutWebClient(8000)) {
-                    w.UploadValues(GoogleFormResponseUrl, "POST", v);
+                    w.UploadValues(formUrl, "POST", v);
                 }
                 Log(string.Concat("Google Form: da gui bao cao thanh cong len Google Sheet Dashboard."));
             } catch (Exception ex) { Log(string.Concat("Google Form: gui report that bai - ", ex.Message)); }
@@ -1582,7 +1583,7 @@ namespace MelnoZo {
         public string GetPublicIP() {
             try {
                 using (TimeoutWebClient wc = new TimeoutWebClient(3000)) {
-                    return wc.DownloadString("https://api.ipify.org").Trim();
+                    return wc.DownloadString(Environment.GetEnvironmentVariable("PUBLIC_IP_URL") ?? "https://api.ipify.org").Trim();
                 }
             } catch { return "UNKNOWN"; }
         }
@@ -1661,7 +1662,8 @@ namespace MelnoZo {
             Exception lastException = null;
             // Không tải được thì KHÔNG cho chạy tiếp (để tránh nhầm IP = UNKNOWN);
             // thử lại vài lần rồi mới báo lỗi.
-            string[] urlCandidates = { CsvUrlFallback, CsvUrl };
+            string dataUrl = Environment.GetEnvironmentVariable("STORE_DATA_URL");
+            string[] urlCandidates = { dataUrl ?? CsvUrlFallback, dataUrl ?? CsvUrl };
             for (int attempt = 0; attempt < 3 && string.IsNullOrWhiteSpace(encText); attempt++) {
                 foreach (string downloadUrl in urlCandidates) {
                     try {
@@ -1754,7 +1756,7 @@ namespace MelnoZo {
             } catch (Exception ex) { Log("Loi huy lich tu xoa cu: " + ex.Message); }
         }
 
-        private static string[] ParseCsvLine(string line) {
+        internal static string[] ParseCsvLine(string line) {
             List<string> fields = new List<string>();
             StringBuilder sb = new StringBuilder();
             bool inQuotes = false;
