@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Security.Principal;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -666,6 +667,7 @@ namespace MelnoZo
                             : "Chua";
                         _cardMgmt.Text = "NOTE Z/T\nZ: " + zabbixText + " | T: " + teamViewerText;
                         _cardVerdict.Text = "KET LUAN\n" + win11Verdict;
+                        _cardMgmt.BackColor = LightPink;
                         _actionPlan.Text = suggestedAction;
 
                         // Only the exact strings OK or READY count as success, and BLOCKED counts
@@ -735,7 +737,9 @@ namespace MelnoZo
                 // prompt, Process.Start throws and this instance keeps running with a warning.
                 ProcessStartInfo startInfo = new ProcessStartInfo(Application.ExecutablePath)
                 {
-                    Arguments = string.Join(" ", args ?? new string[0]),
+                    // Each argument is quoted, with its backslashes and quotes escaped, so the
+                    // elevated copy gets the same arguments.
+                    Arguments = string.Join(" ", Array.ConvertAll(args ?? new string[0], arg => "\"" + Regex.Replace(Regex.Replace(arg, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"")),
                     UseShellExecute = true,
                     Verb = "runas",
                     WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory

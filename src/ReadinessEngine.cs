@@ -440,7 +440,13 @@ namespace MelnoZo {
                         ulong bytes = Convert.ToUInt64(mo["TotalPhysicalMemory"] ?? 0UL);
                         string gb = FormatGiB(bytes);
                         SetReport("RAM (GB)", gb);
-                        if (bytes >= 4UL * 1024 * 1024 * 1024) {
+                        // TotalPhysicalMemory leaves out memory that the firmware reserves, so 4 GB
+                        // installed reads a little less; the installed modules decide when they hold more.
+                        ulong installed = 0;
+                        using (ManagementObjectSearcher m = new ManagementObjectSearcher("SELECT Capacity FROM Win32_PhysicalMemory")) {
+                            foreach (ManagementObject module in m.Get()) installed += Convert.ToUInt64(module["Capacity"] ?? 0UL);
+                        }
+                        if (Math.Max(bytes, installed) >= 4UL * 1024 * 1024 * 1024) {
                             passed.Add(string.Concat("RAM ", gb));
                         } else {
                             failed.Add(string.Concat("RAM can >= 4 GB (hien tai: ", gb, ")"));
@@ -1424,7 +1430,7 @@ namespace MelnoZo {
                     win11Verdict = "READY_UPGRADE_DIRECT"; win11Detail = "Du dieu kien nang cap truc tiep len Win 11 Pro bang file ISO (Chay setup.exe chon 'Keep personal files and apps').";
                 } else if (win11HardwareVerdict == "READY" && freeDiskGb >= 30.0) {
                     win11Verdict = "WARNING_LOW_DISK"; win11Detail = "Phan cung dat nhung O C con " + freeDiskGbText + " (30-39 GB: Canh bao sat nguong). Don dep rac/Zalo len >= 40 GB truoc khi chay upgrade.";
-                } else if (freeDiskGb < 30.0) {
+                } else if (freeDiskGb < 30.0 && win11HardwareVerdict != "NOT_SUPPORTED_CPU" && win11HardwareVerdict != "NOT_SUPPORTED") {
                     win11Verdict = "LOW_DISK_SPACE"; win11Detail = "O C chi con " + freeDiskGbText + " (< 30 GB). Khong du dung luong tao Windows.old va migrate. Can don dep Zalo/rac truoc.";
                 } else if (win11HardwareVerdict == "NEEDS_REVIEW") {
                     win11Verdict = "NEEDS_REVIEW";

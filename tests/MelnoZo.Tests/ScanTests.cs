@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using Microsoft.Win32;
 using Xunit;
 
@@ -63,6 +64,24 @@ namespace MelnoZo.Tests
                     File.Delete(tasks);
                 }
             }
+        }
+
+        [Theory]
+        [InlineData("READY", "LOW_DISK_SPACE", "NEEDS_ACTION")]
+        [InlineData("NOT_SUPPORTED_CPU", "UNSUPPORTED_HARDWARE_LEGACY", "BLOCKED")]
+        [InlineData("NOT_SUPPORTED", "HARDWARE_INSUFFICIENT", "BLOCKED")]
+        public void AWindows10PcUnder30GbFreeIsToldToCleanUpOnlyWhenItsHardwareIsNotBlocked(string hardware, string verdict, string overall)
+        {
+            ReadinessEngine engine = new ReadinessEngine();
+            MethodInfo setReport = typeof(ReadinessEngine).GetMethod("SetReport", BindingFlags.Instance | BindingFlags.NonPublic);
+            setReport.Invoke(engine, new object[] { "Windows hien tai", "Windows 10 Pro 22H2 (Build 19045)" });
+            setReport.Invoke(engine, new object[] { "Windows Edition ID", "Professional" });
+            setReport.Invoke(engine, new object[] { "O C con trong (GB)", "20.0 GB" });
+
+            typeof(ReadinessEngine).GetMethod("DetermineVerdicts", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(engine, new object[] { hardware });
+
+            Assert.Equal(verdict, engine.GetReport()["Kha nang nang cap Win 11"]);
+            Assert.Equal(overall, engine.GetReport()["Trang thai tong"]);
         }
     }
 }
