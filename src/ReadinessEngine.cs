@@ -103,9 +103,9 @@ namespace MelnoZo {
         }
 
         public void RunFullScan() {
-            Log(string.Concat("=== BAT DAU KIEM TRA CAU HINH ==="));
-            Log(string.Concat("Tool version: ", ToolVersion));
-            Log(string.Concat("Run ID: ", _runId));
+            Log("=== BAT DAU KIEM TRA CAU HINH ===");
+            Log("Tool version: " + ToolVersion);
+            Log("Run ID: " + _runId);
             CancelLegacyDeploymentCleanup();
 
             SetReport("Run ID", _runId);
@@ -113,37 +113,37 @@ namespace MelnoZo {
             SetReport("Thoi gian chay", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
             // [1] Machine & store identity + PC rename
-            Log(string.Concat("--- [1/6] Dinh danh may, Cua hang & Dong bo Ten PC ---"));
+            Log("--- [1/6] Dinh danh may, Cua hang & Dong bo Ten PC ---");
             CollectMachineIdentity();
             CollectStoreIdentity();
             CheckAndRenameComputerIfNeeded();
 
             // [2] Windows info
-            Log(string.Concat("--- [2/6] Kiem tra He dieu hanh Windows ---"));
+            Log("--- [2/6] Kiem tra He dieu hanh Windows ---");
             CollectWindowsInfo();
 
             // [3] Hardware
-            Log(string.Concat("--- [3/6] Kiem tra Phan cung he thong ---"));
+            Log("--- [3/6] Kiem tra Phan cung he thong ---");
             string win11Hardware = CheckWindows11Hardware();
 
             // [4] Zalo & Junk
-            Log(string.Concat("--- [4/6] Quet Dung luong Zalo & Rac o C ---"));
+            Log("--- [4/6] Quet Dung luong Zalo & Rac o C ---");
             ScanZaloAndJunk();
 
             // [5] Management software
-            Log(string.Concat("--- [5/6] Kiem tra & Tu dong cai dat Zabbix / TeamViewer ---"));
+            Log("--- [5/6] Kiem tra & Tu dong cai dat Zabbix / TeamViewer ---");
             EnsureManagementSoftwareInstalled();
 
-            Log(string.Concat("--- Go WPS va cau hinh chan cai/chay lai ---"));
+            Log("--- Go WPS va cau hinh chan cai/chay lai ---");
             _wpsResult = WpsControl.Apply(Log, WpsCloseDocumentsConfirmed);
             SetReport("Trang thai WPS", _wpsResult.Status);
-            Log(string.Concat("Ket qua WPS: ", _wpsResult.Status));
+            Log("Ket qua WPS: " + _wpsResult.Status);
 
             // [6] Summary
-            Log(string.Concat("--- [6/6] Tong hop danh gia & Huong xu ly ---"));
+            Log("--- [6/6] Tong hop danh gia & Huong xu ly ---");
             DetermineVerdicts(win11Hardware);
 
-            Log(string.Concat("=== KIEM TRA HOAN TAT ==="));
+            Log("=== KIEM TRA HOAN TAT ===");
         }
 
         public Dictionary<string, string> GetReport() { return _report; }
@@ -155,31 +155,31 @@ namespace MelnoZo {
         private void CollectMachineIdentity() {
             string pcName = Environment.MachineName;
             SetReport("PC Name", pcName);
-            Log(string.Concat("Ten may: ", pcName));
+            Log("Ten may: " + pcName);
 
             string userName = Environment.UserName;
             SetReport("User dang dang nhap", userName);
             bool isAdmin = IsAdministrator();
             SetReport("Co quyen Admin", isAdmin ? "Yes" : "No");
-            Log(string.Concat("Quyen Admin: ", isAdmin ? "Co" : "Khong"));
+            Log("Quyen Admin: " + (isAdmin ? "Co" : "Khong"));
 
             string publicIp = GetPublicIP();
             SetReport("Public IP WAN", publicIp);
-            Log(string.Concat("IP WAN: ", publicIp));
+            Log("IP WAN: " + publicIp);
 
             string uuid = GetWmiValue("Win32_ComputerSystemProduct", "UUID");
             SetReport("Motherboard UUID", uuid);
-            Log(string.Concat("Motherboard UUID: ", uuid));
+            Log("Motherboard UUID: " + uuid);
 
             string biosSerial = GetWmiValue("Win32_BIOS", "SerialNumber");
             SetReport("BIOS Serial", biosSerial);
-            Log(string.Concat("BIOS Serial: ", biosSerial));
+            Log("BIOS Serial: " + biosSerial);
 
             string manufacturer = GetWmiValue("Win32_ComputerSystem", "Manufacturer");
             string model = GetWmiValue("Win32_ComputerSystem", "Model");
             string machineModel = (manufacturer + " " + model).Trim();
             SetReport("Hang va Model may", machineModel);
-            Log(string.Concat("Hang/Model: ", machineModel));
+            Log("Hang/Model: " + machineModel);
         }
 
         private void CollectStoreIdentity() {
@@ -196,7 +196,7 @@ namespace MelnoZo {
                         }
                     }
                 } catch (Exception ex) {
-                    Log(string.Concat("Khong tai duoc du lieu cua hang: ", ex.Message));
+                    Log("Khong tai duoc du lieu cua hang: " + ex.Message);
                     throw new InvalidOperationException(
                         "Khong the tiep tuc vi khong tai duoc data.enc. Vui long lien he Admin.", ex);
                 }
@@ -204,10 +204,10 @@ namespace MelnoZo {
 
             if (string.IsNullOrEmpty(storeId)) {
                 storeId = "UNKNOWN"; storeName = "Chua map IP cua hang";
-                Log(string.Concat("IP chua nam trong danh sach cua hang."));
+                Log("IP chua nam trong danh sach cua hang.");
             } else {
-                Log(string.Concat("Cua hang: ", storeId, " - ", storeName,
-                    _pcNumber > 1 ? " (May " + _pcNumber + ")" : ""));
+                Log("Cua hang: " + storeId + " - " + storeName +
+                    (_pcNumber > 1 ? " (May " + _pcNumber + ")" : ""));
             }
             SetReport("ID Cua hang", storeId);
             SetReport("Ten Cua hang", storeName);
@@ -246,41 +246,41 @@ namespace MelnoZo {
             SetReport("Ten may theo file data", targetName);
 
             if (!IsValidWindowsComputerName(targetName)) {
-                Log(string.Concat("Ten may (PC Name): Data khong hop le [", targetName,
-                    "]. Chi chap nhan A-Z, 0-9, dau '-' va toi da 15 ky tu. Bo qua doi ten."));
+                Log("Ten may (PC Name): Data khong hop le [" + targetName +
+                    "]. Chi chap nhan A-Z, 0-9, dau '-' va toi da 15 ky tu. Bo qua doi ten.");
                 SetReport("Doi ten PC", "invalid_data");
                 SetReport("Ten may sau khi doi", hostName);
                 return;
             }
 
             if (string.Equals(hostName, targetName, StringComparison.OrdinalIgnoreCase)) {
-                Log(string.Concat("Ten may (PC Name): Da dung voi data (", hostName, "), bo qua buoc doi ten."));
+                Log("Ten may (PC Name): Da dung voi data (" + hostName + "), bo qua buoc doi ten.");
                 SetReport("Doi ten PC", "skipped_matched");
                 return;
             }
 
-            Log(string.Concat("Ten may (PC Name): Hien tai [", hostName, "] != Data [", targetName,
-                "] -> Dang tien hanh doi ten..."));
+            Log("Ten may (PC Name): Hien tai [" + hostName + "] != Data [" + targetName +
+                "] -> Dang tien hanh doi ten...");
             try {
-                string wmiPath = string.Concat("Win32_ComputerSystem.Name='", hostName, "'");
+                string wmiPath = "Win32_ComputerSystem.Name='" + hostName + "'";
                 using (ManagementObject tmp = new ManagementObject(wmiPath)) {
                     ManagementBaseObject inParams = tmp.GetMethodParameters("Rename");
                     inParams["Name"] = targetName;
                     ManagementBaseObject outParams = tmp.InvokeMethod("Rename", inParams, null);
                     uint retVal = (uint)outParams.Properties["ReturnValue"].Value;
                     if (retVal == 0) {
-                        Log(string.Concat("-> DA DOI TEN MAY THANH CONG SANG: ", targetName,
-                            " (Can restart de ap dung)."));
+                        Log("-> DA DOI TEN MAY THANH CONG SANG: " + targetName +
+                            " (Can restart de ap dung).");
                         SetReport("Doi ten PC", "success");
                         SetReport("Can restart", "yes");
                         SetReport("Ten may sau khi doi", targetName);
                     } else {
-                        Log(string.Concat("-> Doi ten may that bai. Ma loi WMI: ", retVal));
+                        Log("-> Doi ten may that bai. Ma loi WMI: " + retVal);
                         SetReport("Doi ten PC", "failed_" + retVal);
                     }
                 }
             } catch (Exception ex) {
-                Log(string.Concat("-> Loi khi goi ham doi ten may: ", ex.Message));
+                Log("-> Loi khi goi ham doi ten may: " + ex.Message);
                 SetReport("Doi ten PC", "failed_exception");
             }
         }
@@ -297,7 +297,7 @@ namespace MelnoZo {
         private void CollectWindowsInfo() {
             string win = GetCurrentWindowsVersion();
             SetReport("Windows hien tai", win);
-            Log(string.Concat("Windows: ", win));
+            Log("Windows: " + win);
 
             string editionId = GetWindowsEditionId();
             SetReport("Windows Edition ID", editionId);
@@ -327,11 +327,11 @@ namespace MelnoZo {
                     if (build >= 22000) {
                         result = result.Replace("Windows 10", "Windows 11");
                     }
-                    if (!string.IsNullOrEmpty(display)) result = string.Concat(result, " ", display);
+                    if (!string.IsNullOrEmpty(display)) result = result + " " + display;
                     if (!string.IsNullOrEmpty(buildText)) {
-                        result = string.Concat(result, " (Build ", buildText);
-                        if (!string.IsNullOrEmpty(ubr)) result = string.Concat(result, ".", ubr);
-                        result = string.Concat(result, ")");
+                        result = result + " (Build " + buildText;
+                        if (!string.IsNullOrEmpty(ubr)) result = result + "." + ubr;
+                        result = result + ")";
                     }
                     return result;
                 }
@@ -422,10 +422,10 @@ namespace MelnoZo {
                         int mhz = Convert.ToInt32(mo["MaxClockSpeed"] ?? 0);
                         int width = Convert.ToInt32(mo["AddressWidth"] ?? 0);
                         if (cores >= 2 && mhz >= 1000 && width >= 64) {
-                            passed.Add(string.Concat("CPU ", cores, " cores, ", mhz, " MHz, ", width, "-bit"));
+                            passed.Add("CPU " + cores + " cores, " + mhz + " MHz, " + width + "-bit");
                         } else {
-                            failed.Add(string.Concat("CPU can >= 2 cores, >= 1 GHz, 64-bit (hien tai: ",
-                                cores, "c/", mhz, "MHz/", width, "bit)"));
+                            failed.Add("CPU can >= 2 cores, >= 1 GHz, 64-bit (hien tai: " +
+                                cores + "c/" + mhz + "MHz/" + width + "bit)");
                         }
                         break;
                     }
@@ -447,9 +447,9 @@ namespace MelnoZo {
                             foreach (ManagementObject module in m.Get()) installed += Convert.ToUInt64(module["Capacity"] ?? 0UL);
                         }
                         if (Math.Max(bytes, installed) >= 4UL * 1024 * 1024 * 1024) {
-                            passed.Add(string.Concat("RAM ", gb));
+                            passed.Add("RAM " + gb);
                         } else {
-                            failed.Add(string.Concat("RAM can >= 4 GB (hien tai: ", gb, ")"));
+                            failed.Add("RAM can >= 4 GB (hien tai: " + gb + ")");
                         }
                         break;
                     }
@@ -469,21 +469,21 @@ namespace MelnoZo {
                         string freeGb = FormatGiB(freeBytes);
                         SetReport("Tong dung luong O C (GB)", sizeGb);
                         SetReport("O C con trong (GB)", freeGb);
-                        Log(string.Concat("O C: Tong=", sizeGb, ", Trong=", freeGb));
+                        Log("O C: Tong=" + sizeGb + ", Trong=" + freeGb);
 
                         if (sizeBytes < 64UL * 1024 * 1024 * 1024) {
-                            failed.Add(string.Concat("O he thong can >= 64 GB (hien tai: ", sizeGb, ")"));
+                            failed.Add("O he thong can >= 64 GB (hien tai: " + sizeGb + ")");
                         } else {
-                            passed.Add(string.Concat("O he thong ", systemRoot, " ", sizeGb));
+                            passed.Add("O he thong " + systemRoot + " " + sizeGb);
                         }
 
                         double freeGbNum = freeBytes / 1024.0 / 1024 / 1024;
                         if (freeGbNum >= 40) {
-                            passed.Add(string.Concat("Dung luong trong ", freeGb, " (>= 40 GB: Dat chuan in-place upgrade)"));
+                            passed.Add("Dung luong trong " + freeGb + " (>= 40 GB: Dat chuan in-place upgrade)");
                         } else if (freeGbNum >= 30) {
-                            warnings.Add(string.Concat("Dung luong trong ", freeGb, " (30-39 GB: Canh bao sat nguong)"));
+                            warnings.Add("Dung luong trong " + freeGb + " (30-39 GB: Canh bao sat nguong)");
                         } else {
-                            failed.Add(string.Concat("Dung luong trong ", freeGb, " (< 30 GB: Thieu dung luong de in-place upgrade)"));
+                            failed.Add("Dung luong trong " + freeGb + " (< 30 GB: Thieu dung luong de in-place upgrade)");
                         }
                         break;
                     }
@@ -574,12 +574,12 @@ namespace MelnoZo {
                 verdict = "NEEDS_REVIEW";
             }
 
-            foreach (string p in passed) Log(string.Concat("  DAT: ", p));
-            foreach (string f in failed) Log(string.Concat("  CHUA DAT: ", f));
-            foreach (string w in warnings) Log(string.Concat("  CAN XEM: ", w));
-            Log(string.Concat("Ket qua phan cung Win 11: ", verdict));
-            Log(string.Concat("CPU: ", support.CpuStatus, " (", support.CpuName, ")"));
-            Log(string.Concat("Main: ", support.MainStatus, " (", support.MainName, ")"));
+            foreach (string p in passed) Log("  DAT: " + p);
+            foreach (string f in failed) Log("  CHUA DAT: " + f);
+            foreach (string w in warnings) Log("  CAN XEM: " + w);
+            Log("Ket qua phan cung Win 11: " + verdict);
+            Log("CPU: " + support.CpuStatus + " (" + support.CpuName + ")");
+            Log("Main: " + support.MainStatus + " (" + support.MainName + ")");
             return verdict;
         }
 
@@ -740,7 +740,7 @@ namespace MelnoZo {
                 string uGb = FormatGiB((ulong)zau.SizeBytes);
                 if (zaloDetail.Length > 0) { zaloDetail.Append(" | "); }
                 zaloDetail.Append(zau.UserName + ": " + uGb);
-                Log(string.Concat("Zalo [", zau.UserName, "]: ", uGb));
+                Log("Zalo [" + zau.UserName + "]: " + uGb);
             }
             if (zaloAll.Count == 0) { Log("Khong tim thay du lieu Zalo tren may."); zaloDetail.Append("Khong co"); }
 
@@ -750,12 +750,12 @@ namespace MelnoZo {
             JunkInfo junk = CalculateJunkSize();
             SetReport("Rac co the don (GB)", FormatGiB((ulong)junk.Total));
             SetReport("Windows.old (GB)", FormatGiB((ulong)junk.WindowsOld));
-            Log(string.Concat("Rac he thong co the don: ", FormatGiB((ulong)junk.Total)));
-            if (junk.WindowsUpdateCache > 0) Log(string.Concat("  Windows Update cache: ", FormatGiB((ulong)junk.WindowsUpdateCache)));
-            if (junk.WindowsTemp > 0) Log(string.Concat("  Windows Temp: ", FormatGiB((ulong)junk.WindowsTemp)));
-            if (junk.UserTemp > 0) Log(string.Concat("  User Temp: ", FormatGiB((ulong)junk.UserTemp)));
-            if (junk.ErrorReports > 0) Log(string.Concat("  Error Reports: ", FormatGiB((ulong)junk.ErrorReports)));
-            if (junk.WindowsOld > 0) Log(string.Concat("  Windows.old (khong tinh vao rac an toan vi xoa se mat rollback): ", FormatGiB((ulong)junk.WindowsOld)));
+            Log("Rac he thong co the don: " + FormatGiB((ulong)junk.Total));
+            if (junk.WindowsUpdateCache > 0) Log("  Windows Update cache: " + FormatGiB((ulong)junk.WindowsUpdateCache));
+            if (junk.WindowsTemp > 0) Log("  Windows Temp: " + FormatGiB((ulong)junk.WindowsTemp));
+            if (junk.UserTemp > 0) Log("  User Temp: " + FormatGiB((ulong)junk.UserTemp));
+            if (junk.ErrorReports > 0) Log("  Error Reports: " + FormatGiB((ulong)junk.ErrorReports));
+            if (junk.WindowsOld > 0) Log("  Windows.old (khong tinh vao rac an toan vi xoa se mat rollback): " + FormatGiB((ulong)junk.WindowsOld));
         }
 
         private List<ZaloUserData> ScanZaloAllUsers() {
@@ -830,35 +830,35 @@ namespace MelnoZo {
         public void CheckManagementSoftware() {
             bool zabbixOk = IsZabbixInstalled();
             bool tvOk = IsTeamViewerInstalled();
-            Log(string.Concat("Zabbix Agent 2: ", zabbixOk ? "[OK] Da cai dat" : "[CANH BAO] Chua cai dat!"));
+            Log("Zabbix Agent 2: " + (zabbixOk ? "[OK] Da cai dat" : "[CANH BAO] Chua cai dat!"));
             if (tvOk) { AssignTeamViewerHost(); }
-            else { Log(string.Concat("TeamViewer Host: [CANH BAO] Chua cai dat tren may!")); }
+            else { Log("TeamViewer Host: [CANH BAO] Chua cai dat tren may!"); }
         }
 
         public void EnsureManagementSoftwareInstalled() {
-            Log(string.Concat("=== KIEM TRA & CAI DAT HE THONG QUAN LY ==="));
+            Log("=== KIEM TRA & CAI DAT HE THONG QUAN LY ===");
 
             if (!IsZabbixInstalled()) {
-                Log(string.Concat("Z chua cai. Dang tim bo cai de tu dong xu ly..."));
+                Log("Z chua cai. Dang tim bo cai de tu dong xu ly...");
                 SetReport("Trang thai Zabbix Agent", "Chua cai dat");
                 InstallZabbixAgent();
             } else {
-                Log(string.Concat("Z da co san tren may. Dang kiem tra cau hinh..."));
+                Log("Z da co san tren may. Dang kiem tra cau hinh...");
                 ConfigureZabbixAgent();
             }
 
             string uninstallCmd, displayName;
             string tvType = GetTeamViewerInstallType(out uninstallCmd, out displayName);
             if (tvType == "FULL") {
-                Log(string.Concat("T: Phat hien dang dung ban Full (", displayName, ") -> Dang tu dong go bo de chuyen sang T Host..."));
+                Log("T: Phat hien dang dung ban Full (" + displayName + ") -> Dang tu dong go bo de chuyen sang T Host...");
                 RemoveTeamViewerFull(uninstallCmd, displayName);
-                Log(string.Concat("T: Dang tien hanh cai dat T Host chuan tu BoCaiDat..."));
+                Log("T: Dang tien hanh cai dat T Host chuan tu BoCaiDat...");
                 InstallTeamViewerHost();
             } else if (tvType == "HOST") {
-                Log(string.Concat("T: Da co san T Host tren may. Dang kiem tra va xac nhan..."));
+                Log("T: Da co san T Host tren may. Dang kiem tra va xac nhan...");
                 AssignTeamViewerHost();
             } else {
-                Log(string.Concat("T chua cai. Dang tim bo cai de tu dong xu ly..."));
+                Log("T chua cai. Dang tim bo cai de tu dong xu ly...");
                 SetReport("Trang thai TeamViewer Host", "Chua cai dat");
                 InstallTeamViewerHost();
             }
@@ -928,7 +928,7 @@ namespace MelnoZo {
                     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "TeamViewer", "uninstall.exe")
                 };
                 foreach (string up in uningPaths) {
-                    if (File.Exists(up)) { Log(string.Concat("T: Dang chay uninstaller tu ", up, "...")); string utmp; RunProcessCapture(up, "/S", out utmp, 30000); uninDone = true; break; }
+                    if (File.Exists(up)) { Log("T: Dang chay uninstaller tu " + up + "..."); string utmp; RunProcessCapture(up, "/S", out utmp, 30000); uninDone = true; break; }
                 }
                 if (!uninDone && !string.IsNullOrEmpty(uninstallCmd)) {
                     string lower = uninstallCmd.ToLowerInvariant();
@@ -942,16 +942,16 @@ namespace MelnoZo {
                     }
                 }
                 for (int w = 0; w < 15; w++) { Thread.Sleep(1000); string p2; string h2; if (GetTeamViewerInstallType(out p2, out h2) != "FULL") break; }
-                Log(string.Concat("T: Da go bo TeamViewer Full Client thanh cong."));
-            } catch (Exception ex) { Log(string.Concat("T: Loi go bo TeamViewer Full - ", ex.Message)); }
+                Log("T: Da go bo TeamViewer Full Client thanh cong.");
+            } catch (Exception ex) { Log("T: Loi go bo TeamViewer Full - " + ex.Message); }
         }
 
         // ── Installers ──
         private void InstallZabbixAgent() {
             string msi = FindInstaller("zabbix_agent2-*.msi");
-            if (string.IsNullOrEmpty(msi)) { Log(string.Concat("Z: khong tim thay file MSI cai dat trong thu muc BoCaiDat.")); SetZabbixHealthStatus(false, GetExpectedZabbixHostname()); return; }
+            if (string.IsNullOrEmpty(msi)) { Log("Z: khong tim thay file MSI cai dat trong thu muc BoCaiDat."); SetZabbixHealthStatus(false, GetExpectedZabbixHostname()); return; }
             try {
-                Log(string.Concat("Z: dang cai dat MSI ngam tu ", Path.GetFileName(msi), "..."));
+                Log("Z: dang cai dat MSI ngam tu " + Path.GetFileName(msi) + "...");
                 string hostName = GetExpectedZabbixHostname();
                 string logDir = Path.Combine(Environment.GetFolderPath(
                     Environment.SpecialFolder.CommonApplicationData), "PrileVoStoreTool", "Logs");
@@ -967,16 +967,16 @@ namespace MelnoZo {
                 string msiOutput;
                 int msiExit = RunProcessCapture("msiexec.exe", msiArgs, out msiOutput, 120000);
                 if (msiExit == 0 || msiExit == 3010) {
-                    Log(string.Concat("Z: cai dat thanh cong."));
+                    Log("Z: cai dat thanh cong.");
                     ConfigureZabbixAgent();
                 } else if (IsZabbixInstalled()) {
-                    Log(string.Concat("Z: MSI tra ExitCode=", msiExit, " nhung Agent 2 da ton tai. Tiep tuc cau hinh."));
+                    Log("Z: MSI tra ExitCode=" + msiExit + " nhung Agent 2 da ton tai. Tiep tuc cau hinh.");
                     ConfigureZabbixAgent();
                 } else {
-                    Log(string.Concat("Z: cai dat that bai. ExitCode=", msiExit, " | Log: ", msiLog, " | ", msiOutput));
+                    Log("Z: cai dat that bai. ExitCode=" + msiExit + " | Log: " + msiLog + " | " + msiOutput);
                     SetZabbixHealthStatus(false, hostName);
                 }
-            } catch (Exception ex) { Log(string.Concat("Z: loi cai dat - ", ex.Message)); SetZabbixHealthStatus(false, GetExpectedZabbixHostname()); }
+            } catch (Exception ex) { Log("Z: loi cai dat - " + ex.Message); SetZabbixHealthStatus(false, GetExpectedZabbixHostname()); }
         }
 
         private void ConfigureZabbixAgent() {
@@ -1131,14 +1131,14 @@ namespace MelnoZo {
 
         private void InstallTeamViewerHost() {
             string exe = FindInstaller("TeamViewer_Host_Setup.exe");
-            if (string.IsNullOrEmpty(exe)) { Log(string.Concat("T: khong tim thay file TeamViewer_Host_Setup.exe trong thu muc BoCaiDat.")); SetReport("Trang thai TeamViewer Host", "Khong tim thay bo cai Setup"); return; }
+            if (string.IsNullOrEmpty(exe)) { Log("T: khong tim thay file TeamViewer_Host_Setup.exe trong thu muc BoCaiDat."); SetReport("Trang thai TeamViewer Host", "Khong tim thay bo cai Setup"); return; }
             try {
-                Log(string.Concat("T: dang chay cai dat ngam..."));
+                Log("T: dang chay cai dat ngam...");
                 string tvOutput;
                 RunProcessCapture(exe, "/S -CUSTOMCONFIGID CUSTOM_CONFIG_ID_PLACEHOLDER", out tvOutput, 30000);
                 for (int w = 0; w < 15; w++) { Thread.Sleep(1000); if (GetTeamViewerId() != "UNKNOWN") break; }
                 AssignTeamViewerHost();
-            } catch (Exception ex) { Log(string.Concat("T: loi cai dat - ", ex.Message)); SetReport("Trang thai TeamViewer Host", "Loi cai dat: " + ex.Message); }
+            } catch (Exception ex) { Log("T: loi cai dat - " + ex.Message); SetReport("Trang thai TeamViewer Host", "Loi cai dat: " + ex.Message); }
         }
 
         // ── TeamViewer helpers ──
@@ -1224,7 +1224,7 @@ namespace MelnoZo {
             string tvExe = "";
             foreach (string p in paths) { if (File.Exists(p)) { tvExe = p; break; } }
             if (string.IsNullOrEmpty(tvExe)) {
-                Log(string.Concat("T: chua tim thay file thuc thi de kiem tra."));
+                Log("T: chua tim thay file thuc thi de kiem tra.");
                 SetReport("Trang thai TeamViewer Host", "Chua tim thay TeamViewer.exe");
                 SetReport("Teamviewer ID", "CHUA_CAI"); SetReport("Tên hiển thị Teamviewer", "CHUA_CAI"); return;
             }
@@ -1235,7 +1235,7 @@ namespace MelnoZo {
                 string alias = BuildTeamViewerAlias(tvId);
                 SetReport("Teamviewer ID", tvId);
                 SetReport("Tên hiển thị Teamviewer", alias);
-                Log(string.Concat("T ID: ", tvId)); Log(string.Concat("T Alias: ", alias));
+                Log("T ID: " + tvId); Log("T Alias: " + alias);
 
                 try {
                     Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\TeamViewer", "DeviceName", alias);
@@ -1278,10 +1278,10 @@ namespace MelnoZo {
                     Log("T: [CANH BAO] Chua ket noi duoc Cloud. ExitCode=403");
                     SetReport("Trang thai TeamViewer Host", "Loi ket noi Cloud (ExitCode=403)");
                 } else {
-                    Log(string.Concat("T: Assignment ExitCode=", exitCode));
+                    Log("T: Assignment ExitCode=" + exitCode);
                     SetReport("Trang thai TeamViewer Host", "Assignment ExitCode=" + exitCode);
                 }
-            } catch (Exception ex) { Log(string.Concat("T: loi kiem tra assignment - ", ex.Message)); SetReport("Trang thai TeamViewer Host", "Loi assignment: " + ex.Message); }
+            } catch (Exception ex) { Log("T: loi kiem tra assignment - " + ex.Message); SetReport("Trang thai TeamViewer Host", "Loi assignment: " + ex.Message); }
         }
         // ── Helpers ──
         private string FindInstaller(string pattern) {
@@ -1524,7 +1524,7 @@ namespace MelnoZo {
             SetReport("Log tom tat", string.Join("\n", _logLines.ToArray()));
             string formUrl = Environment.GetEnvironmentVariable("REPORT_FORM_URL") ?? GoogleFormResponseUrl;
             if (string.IsNullOrWhiteSpace(formUrl)) {
-                Log(string.Concat("Google Form: chua cau hinh URL -> bo qua gui bao cao."));
+                Log("Google Form: chua cau hinh URL -> bo qua gui bao cao.");
                 return;
             }
             try {
@@ -1579,8 +1579,8 @@ namespace MelnoZo {
                 using (TimeoutWebClient w = new TimeoutWebClient(8000)) {
                     w.UploadValues(formUrl, "POST", v);
                 }
-                Log(string.Concat("Google Form: da gui bao cao thanh cong len Google Sheet Dashboard."));
-            } catch (Exception ex) { Log(string.Concat("Google Form: gui report that bai - ", ex.Message)); }
+                Log("Google Form: da gui bao cao thanh cong len Google Sheet Dashboard.");
+            } catch (Exception ex) { Log("Google Form: gui report that bai - " + ex.Message); }
         }
 
         // ════════════════════════════════════════════════════
