@@ -221,7 +221,7 @@ namespace MelnoZo {
             string normalized = text.Normalize(NormalizationForm.FormD);
             StringBuilder sb = new StringBuilder();
             foreach (char c in normalized) {
-                UnicodeCategory uc = System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c);
+                UnicodeCategory uc = CharUnicodeInfo.GetUnicodeCategory(c);
                 if (uc != UnicodeCategory.NonSpacingMark) sb.Append(c);
             }
             return sb.ToString().Normalize(NormalizationForm.FormC).Replace("đ", "d").Replace("Đ", "D");
@@ -1073,7 +1073,7 @@ namespace MelnoZo {
             }
             byte suffix = (byte)(chosen[0] % 100);
             return prefix + suffix.ToString(
-                "00", System.Globalization.CultureInfo.InvariantCulture);
+                "00", CultureInfo.InvariantCulture);
         }
 
         private static bool ZabbixConfigMatches(string confPath, string expectedHostName) {
@@ -1263,7 +1263,7 @@ namespace MelnoZo {
                 int exitCode = RunProcessCapture(tvExe, assignArgs, out output, 90000);
                 if (exitCode == 401) {
                     Log("T: service dang dong bo cloud, dang thu lai xac nhan...");
-                    System.Threading.Thread.Sleep(4000);
+                    Thread.Sleep(4000);
                     exitCode = RunProcessCapture(tvExe, assignArgs, out output, 90000);
                 }
                 if (tvId == "UNKNOWN") { tvId = GetTeamViewerId(); SetReport("Teamviewer ID", tvId); }
@@ -1328,8 +1328,8 @@ namespace MelnoZo {
             if (string.IsNullOrWhiteSpace(value)) return 0.0;
             Match m = Regex.Match(value.Replace(',', '.'), @"[0-9]+(?:\.[0-9]+)?");
             double n;
-            if (!m.Success || !double.TryParse(m.Value, System.Globalization.NumberStyles.Float,
-                System.Globalization.CultureInfo.InvariantCulture, out n)) {
+            if (!m.Success || !double.TryParse(m.Value, NumberStyles.Float,
+                CultureInfo.InvariantCulture, out n)) {
                 return 0.0;
             }
             return n;
@@ -1529,52 +1529,52 @@ namespace MelnoZo {
             }
             try {
                 NameValueCollection v = new NameValueCollection();
-                v[ReadinessEngine.EntryRunId] = GetReport("Run ID");
-                v[ReadinessEngine.EntryToolVersion] = GetReport("Tool Version");
-                v[ReadinessEngine.EntryTimestamp] = GetReport("Thoi gian chay");
-                v[ReadinessEngine.EntryStoreId] = GetReport("ID Cua hang");
-                v[ReadinessEngine.EntryStoreName] = GetReport("Ten Cua hang");
-                v[ReadinessEngine.EntryPcName] = GetReport("PC Name");
-                v[ReadinessEngine.EntryPublicIp] = GetReport("Public IP WAN");
-                v[ReadinessEngine.EntryUserName] = GetReport("User dang dang nhap");
-                v[ReadinessEngine.EntryIsAdmin] = GetReport("Co quyen Admin");
-                v[ReadinessEngine.EntryMoboUuid] = GetReport("Motherboard UUID");
-                v[ReadinessEngine.EntryBiosSerial] = GetReport("BIOS Serial");
-                v[ReadinessEngine.EntryWindowsCurrent] = GetReport("Windows hien tai");
-                v[ReadinessEngine.EntryEditionId] = GetReport("Windows Edition ID");
-                v[ReadinessEngine.EntryActiveStatus] = GetReport("Trang thai Active");
-                v[ReadinessEngine.EntryLicenseChannel] = GetReport("Kenh License");
-                v[ReadinessEngine.EntryPartialKey] = GetReport("5 so cuoi Key");
-                v[ReadinessEngine.EntryMachineModel] = GetReport("Hang va Model may");
-                v[ReadinessEngine.EntryCpuModel] = GetReport("Model CPU");
-                v[ReadinessEngine.EntryCpuVerdict] = GetReport("Danh gia CPU");
-                v[ReadinessEngine.EntryMainboard] = GetReport("Mainboard");
-                v[ReadinessEngine.EntryMainVerdict] = GetReport("Danh gia Mainboard");
-                v[ReadinessEngine.EntryRamGb] = GetReport("RAM (GB)");
-                v[ReadinessEngine.EntryFirmware] = GetReport("Firmware");
-                v[ReadinessEngine.EntrySecureBoot] = GetReport("Secure Boot");
-                v[ReadinessEngine.EntryTpm] = GetReport("TPM 2.0");
-                v[ReadinessEngine.EntryDiskFormat] = GetReport("Dinh dang dia he thong");
-                v[ReadinessEngine.EntryMbr2Gpt] = GetReport("MBR2GPT");
-                v[ReadinessEngine.EntryDiskTotalGb] = GetReport("Tong dung luong O C (GB)");
-                v[ReadinessEngine.EntryDiskFreeGb] = GetReport("O C con trong (GB)");
-                v[ReadinessEngine.EntryZaloDetail] = GetReport("Zalo chi tiet theo User");
-                v[ReadinessEngine.EntryZaloTotalGb] = GetReport("Tong Zalo (GB)");
-                v[ReadinessEngine.EntryJunkGb] = GetReport("Rac co the don (GB)");
-                v[ReadinessEngine.EntryWin11Verdict] = GetReport("Kha nang nang cap Win 11");
-                v[ReadinessEngine.EntryActivationVerdict] = GetReport("Kha nang active Key Retail");
-                v[ReadinessEngine.EntryActionGuide] = GetReport("Huong xu ly goi y");
-                v[ReadinessEngine.EntryOverallStatus] = GetReport("Trang thai tong");
-                v[ReadinessEngine.EntryLogSummary] = GetReport("Log tom tat");
-                v[ReadinessEngine.EntryZabbixStatus] = GetReport("Trang thai Zabbix Agent");
-                v[ReadinessEngine.EntryZabbixHostname] = GetReport("Zabbix Hostname");
-                v[ReadinessEngine.EntryTeamViewerStatus] = GetReport("Trang thai TeamViewer Host");
-                v[ReadinessEngine.EntryTeamViewerId] = GetReport("Teamviewer ID");
-                v[ReadinessEngine.EntryTeamViewerAlias] = GetReport("Tên hiển thị Teamviewer");
+                v[EntryRunId] = GetReport("Run ID");
+                v[EntryToolVersion] = GetReport("Tool Version");
+                v[EntryTimestamp] = GetReport("Thoi gian chay");
+                v[EntryStoreId] = GetReport("ID Cua hang");
+                v[EntryStoreName] = GetReport("Ten Cua hang");
+                v[EntryPcName] = GetReport("PC Name");
+                v[EntryPublicIp] = GetReport("Public IP WAN");
+                v[EntryUserName] = GetReport("User dang dang nhap");
+                v[EntryIsAdmin] = GetReport("Co quyen Admin");
+                v[EntryMoboUuid] = GetReport("Motherboard UUID");
+                v[EntryBiosSerial] = GetReport("BIOS Serial");
+                v[EntryWindowsCurrent] = GetReport("Windows hien tai");
+                v[EntryEditionId] = GetReport("Windows Edition ID");
+                v[EntryActiveStatus] = GetReport("Trang thai Active");
+                v[EntryLicenseChannel] = GetReport("Kenh License");
+                v[EntryPartialKey] = GetReport("5 so cuoi Key");
+                v[EntryMachineModel] = GetReport("Hang va Model may");
+                v[EntryCpuModel] = GetReport("Model CPU");
+                v[EntryCpuVerdict] = GetReport("Danh gia CPU");
+                v[EntryMainboard] = GetReport("Mainboard");
+                v[EntryMainVerdict] = GetReport("Danh gia Mainboard");
+                v[EntryRamGb] = GetReport("RAM (GB)");
+                v[EntryFirmware] = GetReport("Firmware");
+                v[EntrySecureBoot] = GetReport("Secure Boot");
+                v[EntryTpm] = GetReport("TPM 2.0");
+                v[EntryDiskFormat] = GetReport("Dinh dang dia he thong");
+                v[EntryMbr2Gpt] = GetReport("MBR2GPT");
+                v[EntryDiskTotalGb] = GetReport("Tong dung luong O C (GB)");
+                v[EntryDiskFreeGb] = GetReport("O C con trong (GB)");
+                v[EntryZaloDetail] = GetReport("Zalo chi tiet theo User");
+                v[EntryZaloTotalGb] = GetReport("Tong Zalo (GB)");
+                v[EntryJunkGb] = GetReport("Rac co the don (GB)");
+                v[EntryWin11Verdict] = GetReport("Kha nang nang cap Win 11");
+                v[EntryActivationVerdict] = GetReport("Kha nang active Key Retail");
+                v[EntryActionGuide] = GetReport("Huong xu ly goi y");
+                v[EntryOverallStatus] = GetReport("Trang thai tong");
+                v[EntryLogSummary] = GetReport("Log tom tat");
+                v[EntryZabbixStatus] = GetReport("Trang thai Zabbix Agent");
+                v[EntryZabbixHostname] = GetReport("Zabbix Hostname");
+                v[EntryTeamViewerStatus] = GetReport("Trang thai TeamViewer Host");
+                v[EntryTeamViewerId] = GetReport("Teamviewer ID");
+                v[EntryTeamViewerAlias] = GetReport("Tên hiển thị Teamviewer");
                 string pcAfter = GetReport("Ten may sau khi doi");
                 if (string.IsNullOrEmpty(pcAfter)) pcAfter = GetReport("Ten may theo file data");
                 if (string.IsNullOrEmpty(pcAfter)) pcAfter = GetReport("PC Name");
-                v[ReadinessEngine.EntryPcNameAfter] = pcAfter;
+                v[EntryPcNameAfter] = pcAfter;
 
                 using (TimeoutWebClient w = new TimeoutWebClient(8000)) {
                     w.UploadValues(formUrl, "POST", v);
@@ -1690,7 +1690,7 @@ namespace MelnoZo {
                     }
                 }
                 if (string.IsNullOrWhiteSpace(encText) && attempt < 2) {
-                    System.Threading.Thread.Sleep(1000);
+                    Thread.Sleep(1000);
                 }
             }
             if (string.IsNullOrWhiteSpace(encText)) {
