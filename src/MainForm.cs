@@ -21,7 +21,7 @@ namespace MelnoZo
         private readonly Panel _selectionPanel;
         private readonly TextBox _storeCombo;
         private readonly ListBox _storeSuggestions;
-        private readonly TextBox _pcCount;
+        private readonly TextBox _pcNumber;
         private readonly List<StoreRecord> _stores;
         /// <summary>
         /// Kept index-for-index with the items of _storeSuggestions, so a list index maps straight
@@ -87,14 +87,14 @@ namespace MelnoZo
             Label storeLabel = new Label { Text = "Cửa hàng:", AutoSize = true, Location = new Point(16, 12), Font = new Font("Segoe UI", 9.5f, FontStyle.Bold), ForeColor = Color.FromArgb(120, 30, 110) };
             _storeCombo = new TextBox { Location = new Point(90, 9), Width = 540, Height = 26, Font = new Font("Segoe UI", 10f), BorderStyle = BorderStyle.FixedSingle, BackColor = Color.White };
             Label pcLabel = new Label { Text = "Số máy:", AutoSize = true, Location = new Point(650, 12), Font = new Font("Segoe UI", 9.5f, FontStyle.Bold), ForeColor = Color.FromArgb(120, 30, 110) };
-            _pcCount = new TextBox { Text = "", Location = new Point(715, 9), Width = 55, Height = 26, TextAlign = HorizontalAlignment.Center, Font = new Font("Segoe UI", 9.5f, FontStyle.Bold), BorderStyle = BorderStyle.FixedSingle, BackColor = Color.White };
+            _pcNumber = new TextBox { Text = "", Location = new Point(715, 9), Width = 55, Height = 26, TextAlign = HorizontalAlignment.Center, Font = new Font("Segoe UI", 9.5f, FontStyle.Bold), BorderStyle = BorderStyle.FixedSingle, BackColor = Color.White };
             // Sits at y = 38 inside the selection panel and becomes visible only after the panel
             // grows taller than 46 px.
             _storeSuggestions = new ListBox { Visible = false, Font = new Font("Segoe UI", 10f), IntegralHeight = false, BorderStyle = BorderStyle.FixedSingle, BackColor = Color.White, Cursor = Cursors.Hand, Height = 180, Width = 540, Location = new Point(90, 38) };
             _selectionPanel.Controls.Add(storeLabel);
             _selectionPanel.Controls.Add(_storeCombo);
             _selectionPanel.Controls.Add(pcLabel);
-            _selectionPanel.Controls.Add(_pcCount);
+            _selectionPanel.Controls.Add(_pcNumber);
             _selectionPanel.Controls.Add(_storeSuggestions);
 
             _status = new Label { Text = "San sang. Vui long kiem tra Cua Hang, nhap So May va nhan nut bat dau.", Dock = DockStyle.Top, Height = 38, TextAlign = ContentAlignment.MiddleCenter, BackColor = Color.White, ForeColor = Color.FromArgb(120, 30, 110), Font = new Font("Segoe UI", 10f, FontStyle.Bold) };
@@ -197,7 +197,7 @@ namespace MelnoZo
                     CommitStoreSuggestion();
                     e.Handled = true;
                     e.SuppressKeyPress = true;
-                    _pcCount.Focus();
+                    _pcNumber.Focus();
                 }
                 else if (e.KeyCode == Keys.Escape)
                 {
@@ -212,12 +212,12 @@ namespace MelnoZo
             _storeSuggestions.Click += (sender, e) =>
             {
                 CommitStoreSuggestion();
-                _pcCount.Focus();
+                _pcNumber.Focus();
             };
             _storeSuggestions.DoubleClick += (sender, e) =>
             {
                 CommitStoreSuggestion();
-                _pcCount.Focus();
+                _pcNumber.Focus();
             };
             _storeSuggestions.KeyDown += (sender, e) =>
             {
@@ -226,7 +226,7 @@ namespace MelnoZo
                     CommitStoreSuggestion();
                     e.Handled = true;
                     e.SuppressKeyPress = true;
-                    _pcCount.Focus();
+                    _pcNumber.Focus();
                 }
                 else if (e.KeyCode == Keys.Escape)
                 {
@@ -299,7 +299,7 @@ namespace MelnoZo
             _dataLoading = true;
             _scanButton.Enabled = false;
             _storeCombo.Enabled = false;
-            _pcCount.Enabled = false;
+            _pcNumber.Enabled = false;
             _status.Text = "DANG TAI DU LIEU CUA HANG TU GOOGLE DRIVE, VUI LONG CHO...";
             _status.ForeColor = Color.FromArgb(120, 30, 110);
             _footer.Text = "(c) 2026 PRILEVO QLDA TEAM  |  Dang tai du lieu cua hang...";
@@ -315,7 +315,7 @@ namespace MelnoZo
                         _dataLoading = false;
                         _scanButton.Enabled = true;
                         _storeCombo.Enabled = true;
-                        _pcCount.Enabled = true;
+                        _pcNumber.Enabled = true;
                         _status.Text = "DA TAI XONG DU LIEU. DANG NHAN DIEN CUA HANG THEO IP...";
                         _status.ForeColor = Color.FromArgb(120, 30, 110);
                         _idleSecondsLeft = 30;
@@ -339,7 +339,7 @@ namespace MelnoZo
                             _status.ForeColor = Color.Red;
                             _scanButton.Enabled = false;
                             _storeCombo.Enabled = false;
-                            _pcCount.Enabled = false;
+                            _pcNumber.Enabled = false;
                             MessageBox.Show(ex.Message, "Loi tai du lieu", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                         }));
                     }
@@ -580,7 +580,7 @@ namespace MelnoZo
                 return;
             }
 
-            string pcText = _pcCount.Text.Trim();
+            string pcText = _pcNumber.Text.Trim();
             int pcNumber = 0;
             // The PC number must be a whole number from 1 to 99. Empty or non-numeric input is
             // rejected before any IP lookup.
@@ -589,7 +589,7 @@ namespace MelnoZo
                 _status.Text = "⚠\uFE0F VUI LÒNG NHẬP SỐ MÁY (VÍ DỤ: 1, 2, 3...) TRƯỚC KHI BẮT ĐẦU KIỂM TRA!";
                 _status.ForeColor = Color.Red;
                 MessageBox.Show("Vui lòng nhập Số Máy tại cửa hàng (Ví dụ: 1, 2, 3...) trước khi kiểm tra!", "Chưa nhập Số Máy", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-                _pcCount.Focus();
+                _pcNumber.Focus();
                 return;
             }
 

@@ -230,8 +230,7 @@ namespace MelnoZo {
         private void CheckAndRenameComputerIfNeeded() {
             string pcBase = _customStorePcName;
             if (string.IsNullOrWhiteSpace(pcBase)) {
-                string removeAccent = RemoveDiacritics(_customStoreName ?? "");
-                string clean = removeAccent.Replace(" ", "");
+                string clean = RemoveDiacritics(_customStoreName ?? "").Replace(" ", "");
                 pcBase = clean.Length > 13 ? clean.Substring(0, 13) : clean;
             }
             if (string.IsNullOrWhiteSpace(pcBase)) return;
@@ -263,10 +262,10 @@ namespace MelnoZo {
                 "] -> Dang tien hanh doi ten...");
             try {
                 string wmiPath = "Win32_ComputerSystem.Name='" + hostName + "'";
-                using (ManagementObject tmp = new ManagementObject(wmiPath)) {
-                    ManagementBaseObject inParams = tmp.GetMethodParameters("Rename");
+                using (ManagementObject computer = new ManagementObject(wmiPath)) {
+                    ManagementBaseObject inParams = computer.GetMethodParameters("Rename");
                     inParams["Name"] = targetName;
-                    ManagementBaseObject outParams = tmp.InvokeMethod("Rename", inParams, null);
+                    ManagementBaseObject outParams = computer.InvokeMethod("Rename", inParams, null);
                     uint retVal = (uint)outParams.Properties["ReturnValue"].Value;
                     if (retVal == 0) {
                         Log("-> DA DOI TEN MAY THANH CONG SANG: " + targetName +
@@ -735,12 +734,12 @@ namespace MelnoZo {
             List<ZaloUserData> zaloAll = ScanZaloAllUsers();
             long zaloTotal = 0;
             StringBuilder zaloDetail = new StringBuilder();
-            foreach (ZaloUserData zau in zaloAll) {
-                zaloTotal += zau.SizeBytes;
-                string uGb = FormatGiB((ulong)zau.SizeBytes);
+            foreach (ZaloUserData zaloUser in zaloAll) {
+                zaloTotal += zaloUser.SizeBytes;
+                string uGb = FormatGiB((ulong)zaloUser.SizeBytes);
                 if (zaloDetail.Length > 0) { zaloDetail.Append(" | "); }
-                zaloDetail.Append(zau.UserName + ": " + uGb);
-                Log("Zalo [" + zau.UserName + "]: " + uGb);
+                zaloDetail.Append(zaloUser.UserName + ": " + uGb);
+                Log("Zalo [" + zaloUser.UserName + "]: " + uGb);
             }
             if (zaloAll.Count == 0) { Log("Khong tim thay du lieu Zalo tren may."); zaloDetail.Append("Khong co"); }
 
@@ -922,15 +921,15 @@ namespace MelnoZo {
                     RunProcessCapture("taskkill.exe", "/F /IM " + pn + ".exe /T", out tmp, 30000);
                 }
                 Thread.Sleep(1000);
-                bool uninDone = false;
-                string[] uningPaths = {
+                bool uninstallerRan = false;
+                string[] uninstallerPaths = {
                     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "TeamViewer", "uninstall.exe"),
                     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "TeamViewer", "uninstall.exe")
                 };
-                foreach (string up in uningPaths) {
-                    if (File.Exists(up)) { Log("T: Dang chay uninstaller tu " + up + "..."); string utmp; RunProcessCapture(up, "/S", out utmp, 30000); uninDone = true; break; }
+                foreach (string up in uninstallerPaths) {
+                    if (File.Exists(up)) { Log("T: Dang chay uninstaller tu " + up + "..."); RunProcessCapture(up, "/S", out tmp, 30000); uninstallerRan = true; break; }
                 }
-                if (!uninDone && !string.IsNullOrEmpty(uninstallCmd)) {
+                if (!uninstallerRan && !string.IsNullOrEmpty(uninstallCmd)) {
                     string lower = uninstallCmd.ToLowerInvariant();
                     if (lower.Contains("msiexec")) {
                         string pc = uninstallCmd.Replace("msiexec.exe", "").Replace("msiexec", "").Replace("/I", "").Replace("/i", "").Replace("/X", "").Replace("/x", "").Trim();
@@ -941,7 +940,7 @@ namespace MelnoZo {
                         RunProcessCapture(fullCmd.Trim('"'), "/S", out tmp, 30000);
                     }
                 }
-                for (int w = 0; w < 15; w++) { Thread.Sleep(1000); string p2; string h2; if (GetTeamViewerInstallType(out p2, out h2) != "FULL") break; }
+                for (int w = 0; w < 15; w++) { Thread.Sleep(1000); string remainingCmd; string remainingName; if (GetTeamViewerInstallType(out remainingCmd, out remainingName) != "FULL") break; }
                 Log("T: Da go bo TeamViewer Full Client thanh cong.");
             } catch (Exception ex) { Log("T: Loi go bo TeamViewer Full - " + ex.Message); }
         }
@@ -1037,7 +1036,7 @@ namespace MelnoZo {
         }
 
         private static string BuildZabbixHostname(
-            string storeName, int pcCount, string fallbackName, string existingHostname) {
+            string storeName, int pcNumber, string fallbackName, string existingHostname) {
             if (string.IsNullOrWhiteSpace(storeName) ||
                 string.Equals(storeName, "UNKNOWN", StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(storeName, "Chua map IP cua hang", StringComparison.OrdinalIgnoreCase)) {
@@ -1049,11 +1048,11 @@ namespace MelnoZo {
                 .Trim('-');
             if (string.IsNullOrWhiteSpace(safeName)) return fallbackName;
 
-            int maxBaseLength = pcCount > 1 ? 125 : 128;
+            int maxBaseLength = pcNumber > 1 ? 125 : 128;
             if (safeName.Length > maxBaseLength) {
                 safeName = safeName.Substring(0, maxBaseLength).TrimEnd('-');
             }
-            if (pcCount <= 1) return safeName;
+            if (pcNumber <= 1) return safeName;
 
             string prefix = safeName + "-";
             if (!string.IsNullOrEmpty(existingHostname) &&
@@ -1159,7 +1158,7 @@ namespace MelnoZo {
             string storeId = GetReport("ID Cua hang");
             string customPc = GetReport("Ten may theo file data");
             string safePc = IsValidWindowsComputerName(customPc) ? customPc : Environment.MachineName;
-            string base_ = !string.IsNullOrEmpty(storeName) && storeName != "Chua map IP cua hang"
+            string aliasBase = !string.IsNullOrEmpty(storeName) && storeName != "Chua map IP cua hang"
                 ? storeName : (!string.IsNullOrEmpty(storeId) && storeId != "UNKNOWN" ? "CH" + storeId : safePc);
             string tag;
             if (_pcNumber > 1) {
@@ -1172,7 +1171,7 @@ namespace MelnoZo {
             } else if (tvId != "UNKNOWN" && tvId.Length >= 3) {
                 tag = "PC-" + tvId.Substring(tvId.Length - 3);
             } else { tag = "PC1"; }
-            return (base_ + " (" + tag + ")").Trim();
+            return (aliasBase + " (" + tag + ")").Trim();
         }
 
         private static string ReadTeamViewerRegistryValue(string valueName) {
@@ -1505,7 +1504,7 @@ namespace MelnoZo {
             Log("Ke hoach hanh dong:\n" + actPlan);
 
             string overall;
-            if ((win11Verdict == "ALREADY_WIN11" && (actKey == "ALREADY_ACTIVATED" || actKey == "READY_ACTIVATE"))) { overall = "OK"; }
+            if (win11Verdict == "ALREADY_WIN11" && (actKey == "ALREADY_ACTIVATED" || actKey == "READY_ACTIVATE")) { overall = "OK"; }
             else if (win11Verdict == "READY_UPGRADE_DIRECT") { overall = "READY"; }
             else if (win11Verdict == "HARDWARE_INSUFFICIENT" || win11Verdict == "UNSUPPORTED_HARDWARE_LEGACY" || win11Verdict == "UNSUPPORTED_OS") { overall = "BLOCKED"; }
             else { overall = "NEEDS_ACTION"; }

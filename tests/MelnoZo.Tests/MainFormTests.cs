@@ -118,7 +118,7 @@ namespace MelnoZo.Tests
                 Button scan = Field<Button>(form, "_scanButton");
                 List<string> titles = CloseDialogs(form, scan.PerformClick);
 
-                Field<TextBox>(form, "_pcCount").Text = "2";
+                Field<TextBox>(form, "_pcNumber").Text = "2";
                 Field<TextBox>(form, "_storeCombo").Text = "CH002";
                 titles.AddRange(CloseDialogs(form, scan.PerformClick));
 
